@@ -14,6 +14,9 @@ public class StartTests
         var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "PiloteHub.dll"))
         { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         psi.Environment["PILOTEHUB_DATA"] = data;
+        // Les outils Windows simulés de stubs/bin passent avant ceux du système (jamais le vrai shutdown).
+        var stubsBin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/bin"));
+        psi.Environment["PATH"] = stubsBin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         return Process.Start(psi)!;
     }
 
