@@ -9,8 +9,20 @@ namespace PiloteHub.Services;
 
 public static class InfParser
 {
-    public static int CurrentBuild => Environment.OSVersion.Version.Build;
-    public static string CurrentArch => "amd64";
+    private static readonly Lazy<int> Build = new(() =>
+        int.Parse(HardwareScanner.Query("SELECT BuildNumber FROM Win32_OperatingSystem")[0]("BuildNumber")!.ToString()!));
+    private static readonly Lazy<string> Arch = new(() =>
+        Convert.ToInt32(HardwareScanner.Query("SELECT Architecture FROM Win32_Processor")[0]("Architecture")) switch
+        {
+            0 => "x86",
+            12 => "arm64",
+            _ => "amd64",
+        });
+
+    /// <summary>Build de Windows (WMI), pour les sections NTamd64.10.0...build des INF.</summary>
+    public static int CurrentBuild => Build.Value;
+    /// <summary>Architecture du processeur sous le nom des INF : x86, amd64, arm64.</summary>
+    public static string CurrentArch => Arch.Value;
 }
 
 public sealed class LocalDriverRepository
@@ -36,12 +48,6 @@ public sealed class IdDatabase
     public string? Identify(DeviceInfo device) => null;
     public Task DownloadAsync(IProgress<string>? progress, CancellationToken ct) =>
         throw new NotImplementedException("Téléchargement pas encore disponible.");
-}
-
-public static class HardwareScanner
-{
-    public static List<DeviceInfo> Scan() => throw new NotImplementedException("Analyse pas encore disponible.");
-    public static SystemSummary GetSystemSummary() => throw new NotImplementedException("Analyse pas encore disponible.");
 }
 
 public static class SystemTools
