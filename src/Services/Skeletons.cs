@@ -1,6 +1,6 @@
 /*
- * Skeletons of the services that later issues write for real (the simulated PC and the scan,
- * system tools, the local repository, the ID lists). They compile and return "nothing" so that
+ * Skeletons of the services that later issues write for real (the local repository, the ID
+ * lists). They compile and return "nothing" so that
  * init and settings.save run.
  */
 using PiloteHub.Models;
@@ -48,19 +48,4 @@ public sealed class IdDatabase
     public string? Identify(DeviceInfo device) => null;
     public Task DownloadAsync(IProgress<string>? progress, CancellationToken ct) =>
         throw new NotImplementedException("Téléchargement pas encore disponible.");
-}
-
-public static class SystemTools
-{
-    public enum InfResult { Installed, InstalledReboot, StagedOnly, Failed }
-    public static bool IsAdministrator() => Environment.IsPrivilegedProcess;
-    public static Task<(bool ok, string message)> CreateRestorePointAsync(string description) => NotYet();
-    public static Task<(InfResult result, string message)> InstallInfAsync(string infPath, string hardwareId, bool install, CancellationToken ct) =>
-        Task.FromResult((InfResult.Failed, "Outil pas encore disponible."));
-    public static Task<(bool ok, bool reboot, string message)> InstallFolderAsync(string folder, CancellationToken ct) =>
-        Task.FromResult((false, false, "Outil pas encore disponible."));
-    public static Task<(bool ok, string message)> ExportDriversAsync(string dest, CancellationToken ct) => NotYet();
-    public static Task<(bool ok, string message)> WingetInstallAsync(string id, CancellationToken ct) => NotYet();
-    public static void Reboot(int delay) => throw new NotImplementedException("Outil pas encore disponible.");
-    private static Task<(bool, string)> NotYet() => Task.FromResult((false, "Outil pas encore disponible."));
 }
