@@ -77,7 +77,7 @@ public static class SystemTools
         code is null ? $"{what} : {output}" : $"{what} : échec (code {code}). {output}".Trim();
 
     /// <summary>Code de sortie et sortie de l'outil ; code null quand il n'a pas pu démarrer.</summary>
-    private static async Task<(int? code, string output)> RunAsync(string file, CancellationToken ct, params string[] args)
+    internal static async Task<(int? code, string output)> RunAsync(string file, CancellationToken ct, params string[] args)
     {
         var psi = new ProcessStartInfo(file)
         {

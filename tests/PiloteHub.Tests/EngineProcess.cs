@@ -14,6 +14,9 @@ internal sealed class EngineProcess : IDisposable
 {
     public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
 
+    /// <summary>Paquets INF de test pour les périphériques du PC simulé.</summary>
+    public static readonly string InfPackages = Path.Combine(AppContext.BaseDirectory, "InfPackages");
+
     public string Data { get; }
     public string Host { get; }
     public Process Process { get; }
@@ -88,6 +91,18 @@ internal sealed class EngineProcess : IDisposable
     {
         Send($$"""{"id":{{id}},"cmd":"{{cmd}}","args":{{args}}}""");
         return Result(id);
+    }
+
+    /// <summary>Moteur dont les réglages déclarent les dossiers donnés (Windows Update coupé par défaut).</summary>
+    public static EngineProcess WithRepository(bool useWindowsUpdate = false, params string[] folders)
+    {
+        var data = Directory.CreateTempSubdirectory("pilotehub-data").FullName;
+        File.WriteAllText(Path.Combine(data, "settings.json"), JsonSerializer.Serialize(new
+        {
+            RepositoryFolders = folders.Length > 0 ? folders : new[] { InfPackages },
+            UseWindowsUpdate = useWindowsUpdate,
+        }));
+        return new EngineProcess(data);
     }
 
     /// <summary>L'état actuel du PC simulé.</summary>

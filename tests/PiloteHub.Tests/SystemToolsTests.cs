@@ -9,8 +9,6 @@ namespace PiloteHub.Tests;
 
 public class SystemToolsTests
 {
-    private static readonly string Drivers = Path.Combine(AppContext.BaseDirectory, "InfPackages");
-
     private static string Json(string text) => JsonSerializer.Serialize(text);
 
     [Fact]
@@ -25,7 +23,7 @@ public class SystemToolsTests
     public void RestoreInstallsAFolderAfterARestorePoint()
     {
         using var p = new EngineProcess();
-        var r = p.Ask(1, "restore", $$"""{"folder":{{Json(Drivers)}}}""");
+        var r = p.Ask(1, "restore", $$"""{"folder":{{Json(EngineProcess.InfPackages)}}}""");
         Assert.True(r.GetProperty("ok").GetBoolean());
         var lan = r.GetProperty("scan").GetProperty("devices").EnumerateArray()
                    .Single(d => d.GetProperty("id").GetString()!.StartsWith(@"PCI\VEN_10EC&DEV_8168"));
