@@ -40,11 +40,18 @@ public sealed partial class WindowsUpdateSource
             return _session;
         }
 
-        var t = Type.GetTypeFromProgID("Microsoft.Update.Session") ?? throw new InvalidOperationException("Agent Windows Update introuvable sur ce système.");
+        var t = ProgIdType("Microsoft.Update.Session") ?? throw new InvalidOperationException("Agent Windows Update introuvable sur ce système.");
         _session = Activator.CreateInstance(t)!;
         try { _session.ClientApplicationID = "PiloteHub"; } catch { }
         return _session;
     }
+
+    /// <summary>
+    /// La classe COM du ProgID ; hors Windows, la classe de même nom de la bibliothèque stand-in
+    /// WindowsHost quand elle est là.
+    /// </summary>
+    private static Type? ProgIdType(string progId) =>
+        Type.GetTypeFromProgID(progId) ?? Type.GetType(progId + ", WindowsHost");
 
     /// <summary>
     /// Devices whose State is Ok yield update candidates only when includeUpdates is true; other
@@ -182,7 +189,7 @@ public sealed partial class WindowsUpdateSource
                 try { if (!upd.EulaAccepted) upd.AcceptEula(); } catch { }
 
                 // Télécharger si nécessaire, via une collection dédiée (UpdateDownloader)
-                dynamic toDl = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.UpdateColl")!)!;
+                dynamic toDl = Activator.CreateInstance(ProgIdType("Microsoft.Update.UpdateColl")!)!;
                 // The same one-item collection feeds both the downloader and the installer.
                 toDl.Add(upd);
                 if (!(bool)upd.IsDownloaded)
