@@ -40,7 +40,7 @@ public sealed class UpdateSearcher
         Thread.Sleep((int?)pc["WindowsUpdate"]?["SearchDelayMs"] ?? 0);
         var clauses = Regex.Matches(criteria, @"(\w+)\s*=\s*'?([^'\s]*)'?").Select(m => (m.Groups[1].Value, m.Groups[2].Value)).ToList();
         var result = new SearchResult();
-        foreach (var offer in (pc["WindowsUpdate"]?["Updates"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+        foreach (var offer in Update.Offers(pc))
             if (clauses.All(c => Matches(offer[c.Item1], c.Item2)))
                 result.Updates.Add(new Update(offer));
         return result;
@@ -79,18 +79,17 @@ public sealed class Update
     public void AcceptEula() => EulaAccepted = true;
     public bool IsDownloaded => (bool?)_offer["IsDownloaded"] ?? false;
 
-    /// <summary>Change l'offre dans le PC simulé (et dans cet objet).</summary>
-    internal static void Change(IEnumerable<Update> updates, Action<JsonObject, Update> change)
+    /// <summary>Les offres Windows Update du PC simulé.</summary>
+    internal static IEnumerable<JsonObject> Offers(JsonObject pc) =>
+        (pc["WindowsUpdate"]?["Updates"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
+
+    /// <summary>L'offre de cette mise à jour dans l'état du PC donné.</summary>
+    internal JsonObject OfferIn(JsonObject pc) => Offers(pc).First(o => o["UpdateID"]?.ToString() == Identity.UpdateID);
+
+    internal void MarkDownloaded(JsonObject pc)
     {
-        var pc = SimulatedPc.Load();
-        foreach (var u in updates)
-        {
-            var offer = (pc["WindowsUpdate"]!["Updates"] as JsonArray)!.OfType<JsonObject>()
-                .First(o => o["UpdateID"]?.ToString() == u.Identity.UpdateID);
-            change(offer, u);
-            foreach (var (key, value) in offer) u._offer[key] = value?.DeepClone();
-        }
-        SimulatedPc.Save(pc);
+        OfferIn(pc)["IsDownloaded"] = true;
+        _offer["IsDownloaded"] = true;
     }
 }
 
@@ -106,7 +105,9 @@ public sealed class UpdateDownloader
     public UpdateColl Updates { get; set; } = new();
     public OperationResult Download()
     {
-        Update.Change(Updates.All, (offer, _) => offer["IsDownloaded"] = true);
+        var pc = SimulatedPc.Load();
+        foreach (var u in Updates.All) u.MarkDownloaded(pc);
+        SimulatedPc.Save(pc);
         return new OperationResult();
     }
 }
@@ -122,7 +123,7 @@ public sealed class UpdateInstaller
         var pc = SimulatedPc.Load();
         foreach (var u in Updates.All)
         {
-            var offer = (pc["WindowsUpdate"]!["Updates"] as JsonArray)!.OfType<JsonObject>().First(o => o["UpdateID"]?.ToString() == u.Identity.UpdateID);
+            var offer = u.OfferIn(pc);
             var signed = SimulatedPc.Instances(pc, "Win32_PnPSignedDriver");
             foreach (var device in SimulatedPc.Instances(pc, "Win32_PnPEntity").OfType<JsonObject>()
                          .Where(d => (SimulatedPc.Value(d["HardwareID"]) as string[] ?? Array.Empty<string>())
