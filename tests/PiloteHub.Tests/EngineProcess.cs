@@ -105,6 +105,13 @@ internal sealed class EngineProcess : IDisposable
         return new EngineProcess(data);
     }
 
+    /// <summary>Texte JSON d'une chaîne, pour composer les arguments.</summary>
+    public static string Json(string text) => JsonSerializer.Serialize(text);
+
+    /// <summary>Le périphérique de la liste dont l'ID commence ainsi.</summary>
+    public static JsonElement Device(JsonElement devices, string idStart) =>
+        devices.EnumerateArray().Single(d => d.GetProperty("id").GetString()!.StartsWith(idStart));
+
     /// <summary>L'état actuel du PC simulé.</summary>
     public JsonNode HostState() => JsonNode.Parse(File.ReadAllText(Host))!;
 

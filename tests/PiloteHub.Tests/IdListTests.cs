@@ -10,8 +10,8 @@ namespace PiloteHub.Tests;
 
 public class IdListTests
 {
-    private static string? Identified(JsonElement scan, string idStart) => scan.GetProperty("devices").EnumerateArray()
-        .Single(d => d.GetProperty("id").GetString()!.StartsWith(idStart)).GetProperty("identified").GetString();
+    private static string? Identified(JsonElement scan, string idStart) =>
+        EngineProcess.Device(scan.GetProperty("devices"), idStart).GetProperty("identified").GetString();
 
     [Fact]
     public void DownloadNamesTheDevicesAndKeepsTheListsWhenTheServerIsGone()
@@ -29,8 +29,7 @@ public class IdListTests
             Assert.False(p.Ask(1, "init").GetProperty("ids").GetProperty("loaded").GetBoolean());
             var r = p.Ask(2, "ids.download");
             Assert.Equal(6, r.GetProperty("ids").GetProperty("vendors").GetInt32());
-            var fingerprint = r.GetProperty("scan").GetProperty("devices").EnumerateArray()
-                .Single(d => d.GetProperty("id").GetString()!.StartsWith(@"USB\VID_06CB"));
+            var fingerprint = EngineProcess.Device(r.GetProperty("scan").GetProperty("devices"), @"USB\VID_06CB");
             Assert.Equal("Synaptics, Inc. Prometheus Fingerprint Reader", fingerprint.GetProperty("name").GetString());
         }
         finally { server.Kill(); }

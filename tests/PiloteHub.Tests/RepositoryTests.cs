@@ -5,18 +5,13 @@
  */
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Text.Json;
 using Xunit;
+using static PiloteHub.Tests.EngineProcess;
 
 namespace PiloteHub.Tests;
 
 public class RepositoryTests
 {
-    private static string Json(string text) => JsonSerializer.Serialize(text);
-
-    private static JsonElement Device(JsonElement devices, string idStart) =>
-        devices.EnumerateArray().Single(d => d.GetProperty("id").GetString()!.StartsWith(idStart));
-
     [Fact]
     public void AddRemoveReindexAndMissingFolder()
     {

@@ -29,7 +29,7 @@ public class ScanTests
             gpu.GetProperty("version").GetString(), gpu.GetProperty("date").GetString()));
         var touchpad = devices[@"ACPI\ELAN0504\5&3B7C1D2E&0"];
         Assert.Equal(("ELAN", "Problem"), (touchpad.GetProperty("vendor").GetString(), touchpad.GetProperty("state").GetString()));
-        Assert.True(devices.Values.Single(d => d.GetProperty("id").GetString()!.StartsWith(@"SWD\")).GetProperty("software").GetBoolean());
+        Assert.True(EngineProcess.Device(scan.GetProperty("devices"), @"SWD\").GetProperty("software").GetBoolean());
         Assert.Equal("Autre", devices.Values.First(d => d.GetProperty("state").GetString() == "MissingDriver").GetProperty("category").GetString());
 
         var vendors = scan.GetProperty("vendors").EnumerateArray().ToDictionary(v => v.GetProperty("name").GetString()!, v => v.GetProperty("count").GetInt32());

@@ -2,15 +2,13 @@
  * The system tool jobs, through the engine and the stand-ins of stubs/bin acting on the
  * simulated PC: restore point, restore, backup, winget and reboot.
  */
-using System.Text.Json;
 using Xunit;
+using static PiloteHub.Tests.EngineProcess;
 
 namespace PiloteHub.Tests;
 
 public class SystemToolsTests
 {
-    private static string Json(string text) => JsonSerializer.Serialize(text);
-
     [Fact]
     public void RestorePointIsRecorded()
     {
@@ -25,8 +23,7 @@ public class SystemToolsTests
         using var p = new EngineProcess();
         var r = p.Ask(1, "restore", $$"""{"folder":{{Json(EngineProcess.InfPackages)}}}""");
         Assert.True(r.GetProperty("ok").GetBoolean());
-        var lan = r.GetProperty("scan").GetProperty("devices").EnumerateArray()
-                   .Single(d => d.GetProperty("id").GetString()!.StartsWith(@"PCI\VEN_10EC&DEV_8168"));
+        var lan = Device(r.GetProperty("scan").GetProperty("devices"), @"PCI\VEN_10EC&DEV_8168");
         Assert.Equal(("Ok", "10.68.510.2024"), (lan.GetProperty("state").GetString(), lan.GetProperty("version").GetString()));
         Assert.Single(p.HostState()["RestorePoints"]!.AsArray());
 

@@ -42,8 +42,7 @@ public class WindowsUpdateTests
         Assert.True(done.GetProperty("report").GetProperty("rebootRequired").GetBoolean());
         Assert.Contains(p.Messages, m => m.GetProperty("type").GetString() == "status" && m.GetProperty("key").GetInt32() == key
                                          && m.GetProperty("text").GetString()!.StartsWith("✔"));
-        var reader = done.GetProperty("scan").GetProperty("devices").EnumerateArray()
-            .Single(d => d.GetProperty("id").GetString()!.StartsWith(@"USB\VID_06CB"));
+        var reader = EngineProcess.Device(done.GetProperty("scan").GetProperty("devices"), @"USB\VID_06CB");
         Assert.Equal(("Ok", "6.0.28.1110"), (reader.GetProperty("state").GetString(), reader.GetProperty("version").GetString()));
     }
 
