@@ -84,7 +84,7 @@ public sealed partial class WindowsUpdateSource
                 for (var i = 0; i < d.CompatibleIds.Length; i++) Add(map, d.CompatibleIds[i], d, 100 + i);
             }
 
-            var result2 = new List<DriverCandidate>();
+            var candidates = new List<DriverCandidate>();
             var count = (int)result.Updates.Count;
             Log.Info($"Windows Update propose {count} pilote(s).");
 
@@ -131,7 +131,7 @@ public sealed partial class WindowsUpdateSource
                         // An update dated strictly earlier than the installed driver is skipped;
                         // equal dates are kept.
                         if (isUpdate && date.HasValue && dev.DriverDate.HasValue && date.Value < dev.DriverDate.Value) continue;
-                        result2.Add(new DriverCandidate
+                        candidates.Add(new DriverCandidate
                         {
                             Device = dev,
                             Source = DriverSource.WindowsUpdate,
@@ -148,7 +148,7 @@ public sealed partial class WindowsUpdateSource
                     }
                 }
             }
-            return result2;
+            return candidates;
         }, ct);
     }
 
