@@ -50,13 +50,13 @@ public sealed partial class VendorCatalog
     /// Takes the first VEN_ or VID_ followed by four hex digits, for example "1234" from
     /// "USB\VID_1234&amp;PID_0001".
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"(?:VEN|VID)_([0-9A-F]{4})", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?:VEN|VID)_([0-9A-F]{4})", RegexOptions.IgnoreCase)]
     private static partial Regex VendorRegex();
     /// <summary>
     /// Needs the id to start with ACPI\, skips an optional VEN_, and captures three or four letters
     /// greedily, so "ACPI\ABCD0001" gives "ABCD".
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"^ACPI\\(?:VEN_)?([A-Z]{3,4})", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^ACPI\\(?:VEN_)?([A-Z]{3,4})", RegexOptions.IgnoreCase)]
     private static partial Regex AcpiRegex();
 
     /// <summary>

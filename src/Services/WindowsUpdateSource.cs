@@ -169,8 +169,8 @@ public sealed partial class WindowsUpdateSource
         try { return f()?.ToString() ?? ""; } catch { return ""; }
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex("(\\d+(?:\\.\\d+){1,3})\\)?\\s*$")]
-    private static partial System.Text.RegularExpressions.Regex TrailingVersion();
+    [GeneratedRegex("(\\d+(?:\\.\\d+){1,3})\\)?\\s*$")]
+    private static partial Regex TrailingVersion();
 
     /// <summary>
     /// COM errors become a failed result with their HRESULT; other exceptions, such as cancellation
