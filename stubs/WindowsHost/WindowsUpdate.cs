@@ -38,10 +38,10 @@ public sealed class UpdateSearcher
     {
         var pc = SimulatedPc.Load();
         Thread.Sleep((int?)pc["WindowsUpdate"]?["SearchDelayMs"] ?? 0);
-        var clauses = Regex.Matches(criteria, @"(\w+)\s*=\s*'?([^'\s]*)'?").Select(m => (m.Groups[1].Value, m.Groups[2].Value)).ToList();
+        var clauses = Regex.Matches(criteria, @"(\w+)\s*=\s*'?([^'\s]*)'?").Select(m => (Name: m.Groups[1].Value, Wanted: m.Groups[2].Value)).ToList();
         var result = new SearchResult();
         foreach (var offer in Update.Offers(pc))
-            if (clauses.All(c => Matches(offer[c.Item1], c.Item2)))
+            if (clauses.All(c => Matches(offer[c.Name], c.Wanted)))
                 result.Updates.Add(new Update(offer));
         return result;
     }
